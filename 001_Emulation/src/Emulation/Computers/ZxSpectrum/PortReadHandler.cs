@@ -1,0 +1,4 @@
+namespace Emulation.Computers.ZxSpectrum
+{
+    public delegate int PortReadHandler(int port);
+}

@@ -1,0 +1,7 @@
+namespace Emulation.Computers.ZxSpectrum
+{
+    public class Ula48 : Ula
+    {
+ 
+    }
+}
