@@ -32,9 +32,8 @@ namespace PellelinWpf
                 var dialog = new System.Windows.Forms.FolderBrowserDialog()
             )
             {
-                dialog.ShowDialog();
-                
-                
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    rzxPathTextBox.Text = dialog.SelectedPath;
             }
         }
 

@@ -37,10 +37,10 @@ namespace Emulation.Computers.ZxSpectrum
         {
             while (!stopping)
             {
-                while (Z80.GetRegister(Z80Registers.T) <= 69988)
+                while (Z80.GetRegister(Z80Registers.T) <= 69888)
                     Z80.Step();
 
-                Z80.SetRegister(Z80Registers.T, Z80.GetRegister(Z80Registers.T) - 69988);
+                Z80.SetRegister(Z80Registers.T, Z80.GetRegister(Z80Registers.T) - 69888);
                 Z80.MaskableInterrupt();
 
                 System.Threading.Thread.Sleep(20);

@@ -1,0 +1,42 @@
+// Stand-in for the Windows installer host that runs InstallerHelper: InstallUtil.exe [/u] target=FOLDER
+using System;
+using System.Collections;
+using System.Configuration.Install;
+using System.Linq;
+using System.Reflection;
+
+namespace InstallUtil
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var installer = new InstallerHelper.InstallerHelper();
+            installer.Context = new InstallContext(null, args.Where(arg => arg != "/u").ToArray());
+            var state = new Hashtable();
+
+            try
+            {
+                if (args.Contains("/u"))
+                {
+                    // the .NET Framework's Installer.Uninstall calls this first; Mono's does not
+                    typeof(Installer).GetMethod("OnBeforeUninstall", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(installer, new object[] { state });
+                    installer.Uninstall(state);
+                }
+                else
+                {
+                    installer.Install(state);
+                    installer.Commit(state);
+                }
+                return 0;
+            }
+            catch (Exception exception)
+            {
+                Console.WriteLine(exception.Message);
+                if (exception.InnerException != null)
+                    Console.WriteLine(exception.InnerException.Message);
+                return 1;
+            }
+        }
+    }
+}
