@@ -21,7 +21,7 @@ namespace Tests
         public void RunBootsTheRomAndTakesKeysUntilStopped()
         {
             var spectrum = new Spectrum48();
-            var thread = new Thread(spectrum.Run);
+            var thread = new Thread(spectrum.Run) { IsBackground = true };
             thread.Start();
 
             // FRAMES counts the ROM's interrupts; LAST_K holds the last key it read
