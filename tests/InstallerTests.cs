@@ -8,15 +8,12 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>
-    /// Runs under Mono with stubs/ on PATH and stubs/bin/libkernel32.so in LD_PRELOAD (test.sh).
-    /// </summary>
     public class InstallerTests
     {
         [Fact]
         public void InstallMakesTheScreenSaverAndUninstallRemovesIt()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string folder = Path.Combine(Path.GetTempPath(), "Saver" + Path.GetRandomFileName());
             string saver = Path.Combine(folder, "PellelinWpf.scr"), log = Path.Combine(folder, "rundll32.log");
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "PellelinWpf.exe"), new byte[] { 1, 2, 3 });

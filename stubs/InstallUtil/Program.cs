@@ -12,7 +12,10 @@ namespace InstallUtil
         public static int Main(string[] args)
         {
             var installer = new InstallerHelper.InstallerHelper();
-            installer.Context = new InstallContext(null, args.Where(arg => arg != "/u").ToArray());
+            installer.Context = new InstallContext();
+            // Mono's InstallContext would lowercase the values
+            foreach (string arg in args.Where(arg => arg.Contains("=")))
+                installer.Context.Parameters[arg.Remove(arg.IndexOf('='))] = arg.Substring(arg.IndexOf('=') + 1);
             var state = new Hashtable();
 
             try
@@ -33,8 +36,6 @@ namespace InstallUtil
             catch (Exception exception)
             {
                 Console.WriteLine(exception.Message);
-                if (exception.InnerException != null)
-                    Console.WriteLine(exception.InnerException.Message);
                 return 1;
             }
         }
