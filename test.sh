@@ -1,5 +1,4 @@
 #!/bin/bash
-# Builds everything and runs all the tests under Mono, with the installer's stand-ins from stubs/.
 set -e
 cd "$(dirname "$0")"
 mkdir -p stubs/bin

@@ -40,6 +40,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AFrameLasts69888TStates()
+        {
+            // IN A,(0) stops the machine in its first frame, which NOPs fill
+            var spectrum = new Spectrum48();
+            spectrum.Memory.WriteByte(0x8000, 0xDB);
+            spectrum.Z80.SetRegister(Emulation.Cpu.Z80.Z80Registers.PC, 0x8000);
+            spectrum.Ula.PortReadHandler = port => { spectrum.Stop(); return 0xFF; };
+
+            spectrum.Run();
+
+            Assert.Equal(1 + (69888 - 11 + 4) / 4, spectrum.Z80.FetchCounter);
+        }
+
+        [Fact]
         public void DisplayDecodesInterleavedLinesAndAttributes()
         {
             var spectrum = new Spectrum48();

@@ -6,9 +6,6 @@ using PelleLin;
 
 namespace RzxPlay
 {
-    /// <summary>
-    /// RzxPlay FILE.rzx OUT.png [MS_PER_FRAME]: plays a recording, then saves the Spectrum's screen.
-    /// </summary>
     class Program : Infrastructure.IProgressReport
     {
         static int Main(string[] args)

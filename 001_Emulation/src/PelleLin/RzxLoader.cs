@@ -39,7 +39,7 @@ namespace PelleLin
 
         public Spectrum Load(string fileName)
         {
-            using (var fs = File.Open(fileName, FileMode.Open))
+            using (var fs = File.OpenRead(fileName))
                 return Load(fs);
         }
 
@@ -93,7 +93,8 @@ namespace PelleLin
 
                             byte[] input = reader.ReadBytes(blockSize - 17);
 
-                            input = Inflate(input, lengthU);
+                            if ((flags & 2) != 0)
+                                input = Inflate(input, lengthU);
 
                             if (input.Length != lengthU)
                                 throw new LoaderException("Inflater error");
@@ -123,7 +124,8 @@ namespace PelleLin
                             int flags = reader.ReadInt32();
                             byte[] input = reader.ReadBytes(blockSize - 18);
 
-                            input = Inflate(input);
+                            if ((flags & 2) != 0)
+                                input = Inflate(input);
 
                             frameQueue = GetRecordingFrames(input);
 
@@ -133,7 +135,8 @@ namespace PelleLin
                         break;
 
                     default:
-                        return spectrum;
+                        reader.ReadBytes(reader.ReadInt32() - 5);
+                        break;
                 }
             }
 
@@ -142,7 +145,7 @@ namespace PelleLin
 
         public RzxRecordingFrame GetNextFrame()
         {
-            if (frameQueue.Count > 0)
+            if (frameQueue != null && frameQueue.Count > 0)
                 return frameQueue.Dequeue();
             else
                 return null;

@@ -19,9 +19,6 @@ namespace PellelinWpf.Properties
             set { this["RzxPath"] = value; }
         }
 
-        /// <summary>
-        /// Milliseconds per frame.
-        /// </summary>
         [UserScopedSetting]
         [DefaultSettingValue("20")]
         public int FrameInterval

@@ -39,7 +39,6 @@ namespace Emulation.Computers.ZxSpectrum
             return pixels;
         }
 
-        // Spectrum colours: bit 0 blue, bit 1 red, bit 2 green.
         static int Colour(int colour, int level)
         {
             return ((colour & 2) != 0 ? level << 16 : 0) | ((colour & 4) != 0 ? level << 8 : 0) | ((colour & 1) != 0 ? level : 0);

@@ -48,10 +48,11 @@ namespace Emulation.Computers.ZxSpectrum
         {
             address &= 0xFFFF;
 
-            if (address < 0x4000)
+            if (address < 0x3FFF)
                 return;
 
-            content[address] = value & 0xFF;
+            if (address >= 0x4000)
+                content[address] = value & 0xFF;
             if (address < 0xFFFF)
                 content[address + 1] = value >> 8 & 0xFF;
         }

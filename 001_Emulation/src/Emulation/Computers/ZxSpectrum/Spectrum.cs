@@ -52,9 +52,6 @@ namespace Emulation.Computers.ZxSpectrum
 
         protected abstract void OnRunStarted();
 
-        /// <summary>
-        /// Runs frames until Stop is called.
-        /// </summary>
         public void Run()
         {
             stopping = false;
