@@ -35,14 +35,14 @@ namespace InstallerHelper
                 System.IO.File.Copy(saverPathWithExe, saverPath, true);
 
                 // Get short path name (8.3)
-                var tempVar = new System.Text.StringBuilder(saverPath.Length + 1);
+                var shortPath = new System.Text.StringBuilder(saverPath.Length + 1);
                 // The 8.3 form avoids spaces, so the unquoted path stays a single rundll32
                 // argument. A short path is never longer than the long one, so this buffer fits
                 // it.
-                GetShortPathName(saverPath, tempVar, (uint)tempVar.Capacity);
+                GetShortPathName(saverPath, shortPath, (uint)shortPath.Capacity);
 
                 // Run the install through rundll32
-                System.Diagnostics.Process.Start("rundll32.exe", "desk.cpl,InstallScreenSaver " + tempVar);
+                System.Diagnostics.Process.Start("rundll32.exe", "desk.cpl,InstallScreenSaver " + shortPath);
             }
             catch (System.Exception ex)
             {
